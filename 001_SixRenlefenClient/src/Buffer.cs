@@ -227,7 +227,37 @@ namespace Six.Renlefen.Client
         /// </summary>
         /// <param name="message">The original exception message</param>
         public RenlefenExceptionServerVersionNotSupported(string message)
-            : base(Error.Timeout, message)
+            : base(Error.ServerVersionNotSupported, message)
+        {
+        }
+    }
+
+    /// <summary>
+    /// Exception thrown when a RENLEFEN API function received an invalid parameter.
+    /// </summary>
+    public class RenlefenExceptionInvalidParameter : RenlefenException
+    {
+        /// <summary>
+        /// Create a new instance of the exception
+        /// </summary>
+        /// <param name="message">The original exception message</param>
+        public RenlefenExceptionInvalidParameter(string message)
+            : base(Error.InvalidParameter, message)
+        {
+        }
+    }
+
+    /// <summary>
+    /// Exception thrown when a RENLEFEN API function failed to communicate with a proxy.
+    /// </summary>
+    public class RenlefenExceptionProxy : RenlefenException
+    {
+        /// <summary>
+        /// Create a new instance of the exception
+        /// </summary>
+        /// <param name="message">The original exception message</param>
+        public RenlefenExceptionProxy(string message)
+            : base(Error.Proxy, message)
         {
         }
     }

@@ -98,7 +98,7 @@ namespace Six.Renlefen.Client
                 Cmd = IsSubscription ? CmdType.Subscribe : CmdType.Get;
 				if (prl.StartsWith("renlefen:"))
 				{
-					prl = prl.Substring(5);
+					prl = prl.Substring(9);
 				}
 				// Trunc the ending
 				if (prl.EndsWith(";text"))

@@ -7,9 +7,6 @@ using System.Text;
 using Six.Renlefen.Client;
 using System.Threading;
 using System.IO;
-using Six.Renlefen.Client.Properties;
-using Six.Torbevik.Logging;
-using Six.Renlefen.Client.Internal;
 using System.Xml;
 using System.Xml.XPath;
 using zalvavan.Compression.Formats;
@@ -958,6 +955,7 @@ namespace Six.Renlefen.Client
             LoginCredentials creds = m_loginStrategy.Credentials;
             switch(creds.Type)
             {
+			case LoginType.Standard:
 			case LoginType.Password:
 				buf.AddString(creds.UserName);
                 buf.AddString(SHA1_HashString(creds.Password));
@@ -975,6 +973,7 @@ namespace Six.Renlefen.Client
                 if (m_client.IsDebugLoggingEnabled)
                     m_client.Log(LogLevel.Debug , "Command - Login: Ticket ID:{0} wid:{1}", request.Id, creds.WorkstationId);
                 break;
+            case LoginType.StandardWithWorkstation:
             case LoginType.Emergency:
                 buf.AddString(creds.UserName);
                 buf.AddString(SHA1_HashString(creds.Password));
@@ -1476,11 +1475,12 @@ namespace Six.Renlefen.Client
 				throw new RenlefenExceptionProxy("Error looking up IP address for " + server);
 
 			try {
+				byte val;
 				using (BinaryWriter binaryWriter = new BinaryWriter (buffer)) {
 					// First negotiate the authentication method
 					binaryWriter.Write ((byte)5); //socks version, 5;
 					binaryWriter.Write ((byte)1); //number of authentication methods supported, 1;  
-					byte val = (proxy.Username == null || proxy.Username.Length == 0 ? (byte)0 : (byte)2);
+					val = (proxy.Username == null || proxy.Username.Length == 0 ? (byte)0 : (byte)2);
 					binaryWriter.Write (val); // 0 = no authentication, 2 = username/password
 
 					// Write it all to the proxy
@@ -1878,7 +1878,7 @@ namespace Six.Renlefen.Client
 
             EncodingBuffer rBuf = new EncodingBuffer(100);
 			rBuf.AddInt(seqno);
-            rBuf.CreateHeader(0xc0, (int)ClientCommand.Bounce, -1);
+            rBuf.CreateHeader(0xc0, (int)ClientCommand.PingResponse, -1);
             SendBuffer(rBuf);
 
 			if (m_eventHandler != null)

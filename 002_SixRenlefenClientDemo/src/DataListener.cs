@@ -75,7 +75,7 @@ namespace Six.Renlefen.Client.Demo
                         {
                             // Request is replaced for each "Text" field, so it holds only the
                             // latest news request, and Dispose releases whatever it holds.
-                            Request = m_session.CreateRequest(field.Value.ToString(), AcceptFormat.XML, false, this);
+                            Request = m_session.CreateRequest(field.Value.ToString(), AcceptFormat.Xml, false, this);
                             // The entry is stored before Execute so it exists whenever the text
                             // arrives. Add throws if the same request id is already pending.
                             m_news_link.Add(Request.Id, " (" + field.FieldInfo.Type + ") " + field.FieldInfo.Name + "=" + field.Value);

@@ -240,7 +240,7 @@ namespace Six.Renlefen.Client.Demo
             var svr = new RenlefenServerSettings(server);
             servers.Add(svr);
             // No proxy, automatic reconnect every 5 seconds, and the blocking Run, not RunAsync.
-            var c = new StreamingClientDemo(servers, null, ReconnectStrategy.Automatic, 5, userid, pwd, prls, currentPath);
+            var c = new StreamingClientDemo(servers, null, ReconnectStrategy.ReconnectResubscribe, 5, userid, pwd, prls, currentPath);
             c.Run();
             
         }

@@ -245,7 +245,7 @@ namespace Six.Renlefen.Client.Demo
                 {
                     DataListener dl = new DataListener(m_session);
                     // Request must be assigned before its Id is used as the key on the next line.
-                    dl.Request = m_session.CreateRequest(prl, AcceptFormat.Xml, true, dl);
+                    dl.Request = m_session.CreateRequest(prl, AcceptFormat.Table, true, dl);
                     m_dataListeners.Add(dl.Request.Id, dl);
                     // Executed only after the listener is registered in the dictionary.
                     dl.Request.Execute();
