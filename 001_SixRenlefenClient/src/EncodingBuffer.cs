@@ -339,7 +339,7 @@ namespace Six.Renlefen.Client
 					| (((UInt64)m_buffer[m_read_pos + 6]) << 40)
 					| (((UInt64)m_buffer[m_read_pos + 7]) << 48)
 					;
-				isNegative = (trial_value & 0x40000000000000) != 0;
+				isNegative = (trial_value & 0x80000000000000) != 0;
 				bytes = 8;
 			}
 			else if ((header & 0x07) == 0x04)
@@ -354,7 +354,7 @@ namespace Six.Renlefen.Client
 					| (((UInt64)m_buffer[m_read_pos + 7]) << 48)
 					| (((UInt64)m_buffer[m_read_pos + 8]) << 56)
 					;
-				isNegative = (trial_value & 0x80) != 0;
+				isNegative = (trial_value & 0x8000000000000000) != 0;
 				bytes = 9;
 			}
 			else
