@@ -75,6 +75,8 @@ namespace Six.Renlefen.Client
 		{
 			m_error = false;
 			m_destroyedEvent = new ManualResetEvent(false);
+			// Set before the argument checks, so the finalizer of a refused request can run Deinit.
+			Keys = new Dictionary<ulong, string>();
 			IsDisposed = false;
 			if (subscribe && format != AcceptFormat.Table)
 			{
@@ -149,7 +151,6 @@ namespace Six.Renlefen.Client
 
 			MinTimeBetweenUpdates = aggregateTime;
 
-			Keys = new Dictionary<ulong, string>();
 			LastRecordId = 0;
 
 			m_eventHandler = eventHandler;
