@@ -349,10 +349,11 @@ namespace RenlefenServer
 				}
 				previous = row;
 			}
-			byte[] data = payload.Length > 1024 ? Wire.Compress(payload.Buffer, payload.Length) : payload.Buffer;
-			int length = payload.Length > 1024 ? data.Length : payload.Length;
+			bool compress = payload.Length > 1024;
+			byte[] data = compress ? Wire.Compress(payload.Buffer, payload.Length) : payload.Buffer;
+			int length = compress ? data.Length : payload.Length;
 			EncodingBuffer answer = Answer(s.Id, 64 + length);
-			Wire.AddByte(answer, (s.Table.Change ? 0x80 : 0) | (payload.Length > 1024 ? 0x40 : 0));
+			Wire.AddByte(answer, (s.Table.Change ? 0x80 : 0) | (compress ? 0x40 : 0));
 			answer.Add(data, 0, length);
 			Send(type, answer);
 		}

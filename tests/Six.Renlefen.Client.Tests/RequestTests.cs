@@ -72,10 +72,7 @@ namespace Six.Renlefen.Client.Tests
 				Assert.Equal(3.05, Value(compressed.Record("NXT/ROGP325"), "Last_Price"));
 
 				Recorder blocks = new Recorder();
-				ISession other = Client.CreateSession("127.0.0.1:" + big.Port, blocks);
-				other.Connect();
-				other.Login(new ClassicLogin("demo", "demo"));
-				Execute(other, "/big", blocks);
+				Execute(Open(big), "/big", blocks);
 				blocks.WaitFor("TableFilled");
 				Assert.Equal(400, blocks.Updates.Count);
 				Assert.Equal(File.ReadLines(data).Last().Split('|')[2], Value(blocks.Record("400"), "Text"));
