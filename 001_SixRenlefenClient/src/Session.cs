@@ -2108,7 +2108,7 @@ namespace Six.Renlefen.Client
             if (request == null)
                 return;
 
-			m_avgMessageSizeTotal += buf.GetPos();
+			m_avgMessageSizeTotal += buf.Length;
 			m_avgMessageSizeCount++;
 
 			while (!buf.GetEof())

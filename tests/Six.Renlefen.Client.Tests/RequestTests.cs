@@ -174,7 +174,8 @@ namespace Six.Renlefen.Client.Tests
 			Assert.Equal(5, session.NumUpdates);
 			Assert.Equal(62, session.NumFieldUpdates);
 			Assert.True(session.TotalBytesReceived > received);
-			Assert.True(session.AverageMessageSize > 0);
+			// The change is the one Update message: a two-byte header (SOM|EOM, type, one-byte length) and its body.
+			Assert.Equal(session.TotalBytesReceived - received - 2, session.AverageMessageSize);
 		}
 	}
 }
