@@ -106,7 +106,8 @@ namespace RenlefenServer
 					}
 				}
 			}
-			catch (Exception ex) when (ex is IOException || ex is ObjectDisposedException || ex is SocketException)
+			// Once closed, the buffered stream over the disposed socket stream may also say that it can't read.
+			catch (Exception ex) when (ex is IOException || ex is ObjectDisposedException || ex is SocketException || m_closed)
 			{
 			}
 			Close();

@@ -21,6 +21,7 @@ namespace RenlefenServer
 		private Timer m_pingTimer;
 		private int m_feedPos;
 		private int m_connectionCount;
+		private volatile bool m_stopped;
 
 		/// <summary>
 		/// Port 0 takes a free port; a feed or ping interval of 0 starts no timer for it.
@@ -66,6 +67,7 @@ namespace RenlefenServer
 		{
 			m_feedTimer?.Dispose();
 			m_pingTimer?.Dispose();
+			m_stopped = true;
 			foreach (TcpListener listener in m_listeners)
 				listener.Stop();
 			m_listeners.Clear();
@@ -93,7 +95,9 @@ namespace RenlefenServer
 					c.Start();
 				}
 			}
-			catch (SocketException)
+			// A stopped listener reports itself as a SocketException, or, when Stop came before or during
+			// AcceptTcpClient's own check, as another exception: each ends the loop quietly.
+			catch (Exception ex) when (ex is SocketException || m_stopped)
 			{
 			}
 		}

@@ -12,16 +12,19 @@ namespace Six.Renlefen.Client.Tests
 		{
 			StringWriter output = new StringWriter();
 			TextWriter console = Console.Out;
-			Console.SetOut(TextWriter.Synchronized(output));
+			TextWriter synchronized = TextWriter.Synchronized(output);
+			// The synchronized writer locks itself around each write, so the output is read under that lock.
+			Func<string> printed = () => { lock (synchronized) return output.ToString(); };
+			Console.SetOut(synchronized);
 			try
 			{
 				ISession session = Open();
 				DataListener listener = new DataListener(session);
 				listener.Request = Execute(session, "/rt/news?Src=\"SX\"", listener, true);
-				WaitUntil(() => output.ToString().Contains("OnInitTable: Num records 1"));
+				WaitUntil(() => printed().Contains("OnInitTable: Num records 1"));
 				Server.ApplyFeed("/rt/news|new|3|SX|2026-12-14T09:31:00Z|Roche files new study results|renlefen:/rt/news/text?Id=\"3\";xml");
-				WaitUntil(() => output.ToString().Contains("News text"));
-				string text = output.ToString();
+				WaitUntil(() => printed().Contains("News text"));
+				string text = printed();
 				Assert.Contains("Type=New RecId=3 Key=3 (Int64) Id=3 (String) Src=SX", text);
 				Assert.Contains("(Link) Text=renlefen:/rt/news/text?Id=\"3\";xmlNews text <NewsML><NewsItem>", text);
 				Assert.Contains("<body.content>Roche has filed the results", text);

@@ -20,13 +20,18 @@ namespace Six.Renlefen.Client.Tests
 	internal class Recorder : ISessionEventListener, IRequestEventListener
 	{
 		private readonly List<string> m_events = new List<string>();
-		public readonly List<Update> Updates = new List<Update>();
+		private readonly List<Update> m_updates = new List<Update>();
 		public FieldInfoSet FieldSet;
 		public string Text;
 
 		public string[] Events
 		{
 			get { lock (m_events) return m_events.ToArray(); }
+		}
+
+		public Update[] Updates
+		{
+			get { lock (m_updates) return m_updates.ToArray(); }
 		}
 
 		public void Add(string e)
@@ -68,15 +73,15 @@ namespace Six.Renlefen.Client.Tests
 
 		public void OnRecordUpdate(IRequest request, IEnumerable<Update> updates)
 		{
-			lock (Updates)
-				Updates.AddRange(updates);
+			lock (m_updates)
+				m_updates.AddRange(updates);
 			Add("Update");
 		}
 
 		public Update Record(string key)
 		{
-			lock (Updates)
-				return Updates.Last(u => u.Key == key);
+			lock (m_updates)
+				return m_updates.Last(u => u.Key == key);
 		}
 	}
 

@@ -68,13 +68,13 @@ namespace Six.Renlefen.Client.Tests
 				Recorder compressed = new Recorder();
 				Execute(session, "/rt/derivative", compressed);
 				compressed.WaitFor("TableFilled");
-				Assert.Equal(24, compressed.Updates.Count);
+				Assert.Equal(24, compressed.Updates.Length);
 				Assert.Equal(3.05, Value(compressed.Record("NXT/ROGP325"), "Last_Price"));
 
 				Recorder blocks = new Recorder();
 				Execute(Open(big), "/big", blocks);
 				blocks.WaitFor("TableFilled");
-				Assert.Equal(400, blocks.Updates.Count);
+				Assert.Equal(400, blocks.Updates.Length);
 				Assert.Equal(File.ReadLines(data).Last().Split('|')[2], Value(blocks.Record("400"), "Text"));
 			}
 			finally

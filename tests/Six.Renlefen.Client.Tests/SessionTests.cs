@@ -11,9 +11,10 @@ namespace Six.Renlefen.Client.Tests
 	{
 		private class Logger : IClientLogging
 		{
-			public readonly List<string> Lines = new List<string>();
-			public void OnLogMessage(LogLevel level, string text) { lock (Lines) Lines.Add(text); }
-			public void OnLogMessage(LogLevel level, string text, Exception ex) { lock (Lines) Lines.Add(text); }
+			private readonly List<string> m_lines = new List<string>();
+			public string[] Lines { get { lock (m_lines) return m_lines.ToArray(); } }
+			public void OnLogMessage(LogLevel level, string text) { lock (m_lines) m_lines.Add(text); }
+			public void OnLogMessage(LogLevel level, string text, Exception ex) { lock (m_lines) m_lines.Add(text); }
 			public bool IsDebugLoggingEnabled { get { return true; } }
 		}
 
@@ -44,6 +45,7 @@ namespace Six.Renlefen.Client.Tests
 			ISession session = Client.CreateSession("127.0.0.1:" + Server.Port, Rec);
 			session.Connect();
 			Assert.True(session.IsConnected);
+			Rec.WaitFor("Connected False");
 			Assert.Equal(new[] { "Connecting False 127.0.0.1", "Connected False" }, Rec.Events);
 
 			TcpListener closed = new TcpListener(IPAddress.Loopback, 0);
