@@ -80,7 +80,7 @@ namespace RenlefenServer
 					AddInt64(b, (long)TimeSpan.Parse(v, inv).TotalMilliseconds);
 					break;
 				case FieldInfo.InternalFieldType.Date:
-					AddInt64(b, Millis(new DateTime(2012, 1, 1), DateTime.Parse(v, inv)));
+					AddInt64(b, Millis(EncodingBuffer.RenlefenEpochLocal, DateTime.Parse(v, inv)));
 					break;
 				case FieldInfo.InternalFieldType.DictionaryString:
 					AddDictionaryString(b, dict, v);
