@@ -84,9 +84,10 @@ namespace Six.Renlefen.Client
                     {
                         b = new Buffer(size);
                     }
-                    else
+                    else if (!q.TryDequeue(out b))
                     {
-                        q.TryDequeue(out b);
+                        // Another thread took the idle buffer first.
+                        b = new Buffer(size);
                     }
                 }
             }

@@ -401,10 +401,9 @@ namespace Six.Renlefen.Client
 			}
 			else
 			{
-				// This multiplication is in Int64 before conversion, so large mantissas with
-				// positive exponents wrap silently.
+				// Multiplied as a double, so large mantissas with positive exponents do not wrap.
 				value =
-					mantissa * powers10[exponent];
+					((double)mantissa) * powers10[exponent];
 			}
 		}
 
@@ -434,10 +433,9 @@ namespace Six.Renlefen.Client
 				{
 					throw new IndexOutOfRangeException("Exponent out of range");
 				}
-				// A non-negative exponent is folded into the mantissa so the scale stays 0:
-				// mantissa 15, exponent 2 gives 1500.
-				mantissa *= powers10[exponent];
-				exponent = 0;
+				// A non-negative exponent is multiplied in as a decimal, so the scale is 0 and
+				// nothing wraps: mantissa 15, exponent 2 gives 1500.
+				return mantissa * (decimal)powers10[exponent];
 			}
 			bool isNeg;
 			if (mantissa < 0L)

@@ -28,11 +28,13 @@ namespace Six.Renlefen.Client
 
 			m_key++;
 
-			// Wrapping overwrites m_by_key but leaves old entries in m_by_value, so an old string
-			// can still map to a reused key.
+			// Wrapping reuses keys, so the string that held the key before loses its entry.
 			if (m_key >= MAX_ENCODING_DICTIONARY_SIZE)
 				m_key = 1;
 
+			string old;
+			if (m_by_key.TryGetValue(m_key, out old))
+				m_by_value.Remove(old);
 			m_by_key[m_key] = value;
 			m_by_value[value] = m_key;
 			key = m_key;

@@ -10,6 +10,8 @@ namespace Six.Renlefen.Client
 	{
 		private readonly Client _client;
 		private bool[] m_ids = new bool[256];
+		// The table is replaced when it grows, so the lock is taken on this object instead.
+		private readonly object m_lock = new object();
 
 		public EncodingId(Client client)
 		{
@@ -18,7 +20,7 @@ namespace Six.Renlefen.Client
 
 		public int GetId()
 		{
-			lock(m_ids)
+			lock(m_lock)
 			{
 				for(int i = 0; i < m_ids.Length; i++)
 				{
@@ -48,7 +50,7 @@ namespace Six.Renlefen.Client
 
 		public void ReleaseId(int id)
 		{
-			lock(m_ids)
+			lock(m_lock)
 			{
 				// Releasing a free id throws, so a double release shows up at once; an id past the
 				// table size throws from the array.
@@ -64,7 +66,7 @@ namespace Six.Renlefen.Client
 
 		public void Clear()
 		{
-			lock(m_ids)
+			lock(m_lock)
 			{
 				for(int i = 0; i < m_ids.Length; i++)
 				{
@@ -76,7 +78,7 @@ namespace Six.Renlefen.Client
 		public int InUse()
 		{
 			int count = 0;
-			lock(m_ids)
+			lock(m_lock)
 				foreach(bool b in m_ids)
 					if (b)
 						count++;

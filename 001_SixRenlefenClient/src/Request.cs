@@ -35,6 +35,7 @@ namespace Six.Renlefen.Client
 		private IRequestEventListener m_eventHandler;
 		private bool m_isUnSubScribing = false;
         private ManualResetEvent m_destroyedEvent = null;
+		private readonly object m_destroyedLock = new object();
 		/// <summary>
 		/// Set only by DisposeFromSession. It decides whether OnDestroyed signals a waiting Deinit
 		/// or runs Deinit itself.
@@ -426,20 +427,25 @@ namespace Six.Renlefen.Client
 
 		/// <summary>
 		/// Not guarded by try. A listener exception propagates to the caller. On a user Dispose it
-		/// wakes the Deinit waiting for the unsubscribe reply; on session disposal it runs Deinit
-		/// here.
+		/// notifies the listener and wakes the Deinit waiting for the unsubscribe reply; on session
+		/// disposal it runs Deinit here, which notifies the listener.
 		/// </summary>
 		internal void OnDestroyed()
 		{
-			if (m_eventHandler != null)
+			IRequestEventListener eventHandler = m_eventHandler;
+			if (eventHandler != null && !m_fromSession)
 			{
-				m_eventHandler.OnDestroyed(this);
+				eventHandler.OnDestroyed(this);
 			}
 			if (!m_fromSession)
 			{
-				if (m_destroyedEvent != null)
+				// Deinit may be disposing the event after its wait ran out.
+				lock (m_destroyedLock)
 				{
-					m_destroyedEvent.Set();
+					if (m_destroyedEvent != null)
+					{
+						m_destroyedEvent.Set();
+					}
 				}
 			}
 			else
@@ -508,8 +514,11 @@ namespace Six.Renlefen.Client
 					}
 				}
 				m_sess = null;
-				m_destroyedEvent.Dispose();
-                m_destroyedEvent = null; // Finalize/Dispose order is undefined. m_destroyedEvent may have been a managed resource already finalized!
+				lock (m_destroyedLock)
+				{
+					m_destroyedEvent.Dispose();
+					m_destroyedEvent = null; // Finalize/Dispose order is undefined. m_destroyedEvent may have been a managed resource already finalized!
+				}
 			}
 		}
 

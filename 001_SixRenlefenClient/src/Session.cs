@@ -621,6 +621,7 @@ namespace Six.Renlefen.Client
                         {
                             if (m_client.IsDebugLoggingEnabled)
                                 m_client.Log(LogLevel.Debug, "Session.Reconnect: OK. Resubscribing");
+                            lock (m_requests)
                             foreach (KeyValuePair<int, Request> kvp in m_requests)
                             {
                                 if (kvp.Value.IsDisposed)
@@ -702,6 +703,7 @@ namespace Six.Renlefen.Client
 							}
 							if (m_addressUsed == null)
 								throw;
+							m_tcpClient.Close();
 							DoConnect();
 						}
 						else
@@ -2147,7 +2149,7 @@ namespace Six.Renlefen.Client
 
 				if (request.MinTimeBetweenUpdates != 0)
 				{
-					AggregateRecordUpdate(request, UpdateType.Initial, recordId, fields);
+					AggregateRecordUpdate(request, updateType, recordId, fields);
 				}
 				else
 				{
@@ -2399,7 +2401,10 @@ namespace Six.Renlefen.Client
 				update.RecordId = (UInt64)recordId;
 				update.Fields = fields;
 				update.Key = key;
-				updates.Add(update);
+				if (msg.request.MinTimeBetweenUpdates != 0)
+					AggregateRecordUpdate(msg.request, UpdateType.Initial, (UInt64)recordId, fields);
+				else
+					updates.Add(update);
 				firstRecord = false;
 				fields = (Field[])fields.Clone();
 			}

@@ -102,8 +102,8 @@ namespace Six.Renlefen.Client
 				{
 					case UpdateType.Delete:
 						{
-							// Rows.Find needs a primary key on m_table. Records that cannot be
-							// found are ignored.
+							// Rows.Find looks the record up by the _RecordId primary key. Records
+							// that cannot be found are ignored.
 							DataRow row = m_table.Rows.Find(update.RecordId);
 							if (row != null)
 								row.Delete();
@@ -157,6 +157,7 @@ namespace Six.Renlefen.Client
 			m_table = new DataTable("renlefen");
 			m_ds.Tables.Add(m_table);
 			m_table.Columns.Add("_RecordId", typeof(UInt64));
+			m_table.PrimaryKey = new DataColumn[] { m_table.Columns["_RecordId"] };
 			m_table.Columns.Add("_Key", typeof(string));
 			m_fieldNumbers = new int[fieldSet.Count];
 			int i = 0;

@@ -131,6 +131,15 @@ namespace Six.Renlefen.Client.Tests
 			Assert.Equal(4, Rec.Events.Count(e => e == "Update"));
 
 			Assert.Throws<RenlefenExceptionInvalidParameter>(() => session.CreateRequest("/rt/stock", AcceptFormat.Xml, true, Rec));
+
+			// A subscription that the session destroys is destroyed once.
+			Recorder destroyed = new Recorder();
+			IRequest byTheSession = Execute(session, "/rt/stock/?Mkt=\"NSX\"", destroyed, true);
+			destroyed.WaitFor("TableFilled");
+			((Session)session).DestroyRequest((Request)byTheSession);
+			Execute(session, "/rt/nothing", destroyed);
+			destroyed.WaitFor("RequestError ServerNotFound");
+			Assert.Single(destroyed.Events, "Destroyed");
 		}
 
 		[Theory]

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Six.Renlefen.Client.Tests
@@ -69,6 +70,14 @@ namespace Six.Renlefen.Client.Tests
 			Assert.Equal("SMI", first);
 			Assert.Equal("SMI", again);
 			Assert.Throws<KeyNotFoundException>(() => read.GetString(dictionary, out _, out _));
+
+			// Past 16383 strings the keys wrap, and a string whose key was taken again gets a new one.
+			EncodingDictionary sender = new EncodingDictionary();
+			for (int i = 0; i <= 16383; i++)
+				sender.GetKey("s" + i, out _);
+			Assert.Equal(EncodingDictionary.ValueUpdateType.Modified, sender.GetKey("s0", out ulong key));
+			sender.GetValue(key, out string decoded);
+			Assert.Equal("s0", decoded);
 		}
 
 		[Fact]
@@ -82,6 +91,15 @@ namespace Six.Renlefen.Client.Tests
 			Assert.Equal(257, ids.InUse());
 			ids.ReleaseId(5);
 			Assert.Throws<RenlefenExceptionInvalidParameter>(() => ids.ReleaseId(5));
+
+			// Threads that make the table grow together still get an id each.
+			for (int round = 0; round < 500; round++)
+			{
+				EncodingId shared = new EncodingId(null);
+				int[][] taken = new int[4][];
+				Parallel.For(0, taken.Length, t => taken[t] = Enumerable.Range(0, 300).Select(i => shared.GetId()).ToArray());
+				Assert.Equal(1200, taken.SelectMany(t => t).Distinct().Count());
+			}
 		}
 
 		[Fact]
@@ -103,6 +121,14 @@ namespace Six.Renlefen.Client.Tests
 			Assert.Same(small, pool.Get(1500000));
 			Assert.Same(large, pool.Get(1500000));
 			Assert.Equal(4000000, pool.Get(4000000).Size);
+
+			// Threads that find the same larger idle buffer: the one that loses it gets a new buffer.
+			for (int round = 0; round < 200; round++)
+			{
+				BufferPool shared = new BufferPool();
+				shared.Release(shared.Get(2097152));
+				Parallel.For(0, 2, t => { for (int i = 0; i < 1000; i++) shared.Release(shared.Get(100)); });
+			}
 		}
 
 		[Fact]

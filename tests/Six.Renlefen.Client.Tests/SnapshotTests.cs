@@ -21,6 +21,8 @@ namespace Six.Renlefen.Client.Tests
 			Assert.Equal("NSX/ABB", table.Rows[0]["_Key"]);
 			Assert.Equal(24.10m, table.Rows[0]["Bid_Price"]);
 			Assert.Equal(1UL, table.Rows[0]["_RecordId"]);
+			((IRequestEventListener)requester).OnRecordUpdate(null, new[] { new Update(UpdateType.Delete, 1, "NSX/ABB", new Field[0]) });
+			Assert.Equal(DataRowState.Deleted, table.Rows[0].RowState);
 
 			Assert.Equal("ABB raises its margin target\r\n\r\nABB expects an operating margin of 16 to 19 percent from next year.",
 				requester.QueryText("/rt/news/text?Id=\"1\"", TimeSpan.FromSeconds(5), AcceptFormat.Text));
