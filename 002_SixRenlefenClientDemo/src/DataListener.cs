@@ -73,13 +73,13 @@ namespace Six.Renlefen.Client.Demo
                         }
                         else
                         {
-                            // Request is replaced for each "Text" field, so it holds only the
-                            // latest news request, and Dispose releases whatever it holds.
-                            Request = m_session.CreateRequest(field.Value.ToString(), AcceptFormat.Xml, false, this);
+                            // Each "Text" field gets a news request of its own, so Request keeps
+                            // the subscription; OnText disposes the news request.
+                            IRequest newsRequest = m_session.CreateRequest(field.Value.ToString(), AcceptFormat.Xml, false, this);
                             // The entry is stored before Execute so it exists whenever the text
                             // arrives. Add throws if the same request id is already pending.
-                            m_news_link.Add(Request.Id, " (" + field.FieldInfo.Type + ") " + field.FieldInfo.Name + "=" + field.Value);
-                            Request.Execute();
+                            m_news_link.Add(newsRequest.Id, " (" + field.FieldInfo.Type + ") " + field.FieldInfo.Name + "=" + field.Value);
+                            newsRequest.Execute();
                         }
 
                     }
@@ -117,6 +117,7 @@ namespace Six.Renlefen.Client.Demo
                 m_news_link[request.Id] += "News text " + text;
                 Console.WriteLine(m_news_link[request.Id]);
                 m_news_link.Remove(request.Id);
+                request.Dispose();
             }
 
         }

@@ -83,8 +83,8 @@ namespace Six.Renlefen.Client.Demo
             
             // Create session that handles connections and requests
             m_session = m_client.CreateSession(m_servers, m_reconnectStrategy, new TimeSpan(0, 0, m_reconnectIntervalInSec), m_proxy, this);
-            // A failed connect returns before the key loop, so the session, client and logger are
-            // not disposed on this path.
+            // A failed connect disposes the session, client and logger and returns before the key
+            // loop.
             try
             {
                 m_session.Connect();
@@ -92,6 +92,9 @@ namespace Six.Renlefen.Client.Demo
             catch (Exception e)
             {
                 Console.WriteLine("Exception at connect: " + e.Message);
+                m_session.Dispose();
+                m_client.Dispose();
+                m_ml.Dispose();
                 return;
             }
             // Login using classic strategy,
@@ -115,6 +118,7 @@ namespace Six.Renlefen.Client.Demo
                             break;
                         case 'l':
                             // flip logging of data
+                            lock (m_dataListeners)
                             foreach (var dataLi in m_dataListeners)
                             {
                                 // Each listener is flipped on its own, so listeners that differ
@@ -172,6 +176,7 @@ namespace Six.Renlefen.Client.Demo
                             break;
                         case 'l':
                             // flip logging of data
+                            lock (m_dataListeners)
                             foreach (var dataLi in m_dataListeners)
                             {
                                 dataLi.Value.LoggaData = ! dataLi.Value.LoggaData;
@@ -226,6 +231,7 @@ namespace Six.Renlefen.Client.Demo
         public void OnDisconnected(ISession session, bool unexpected)
         {
             Console.WriteLine("OnDisconnected Unexpected=" + unexpected);
+            lock (m_dataListeners)
             foreach (var elem in m_dataListeners)
             {
                 // do not remove requests. There will be a new execute after a reconnect
@@ -246,7 +252,8 @@ namespace Six.Renlefen.Client.Demo
                     DataListener dl = new DataListener(m_session);
                     // Request must be assigned before its Id is used as the key on the next line.
                     dl.Request = m_session.CreateRequest(prl, AcceptFormat.Table, true, dl);
-                    m_dataListeners.Add(dl.Request.Id, dl);
+                    lock (m_dataListeners)
+                        m_dataListeners.Add(dl.Request.Id, dl);
                     // Executed only after the listener is registered in the dictionary.
                     dl.Request.Execute();
                 }
