@@ -432,13 +432,13 @@ namespace Six.Renlefen.Client
 		/// </summary>
 		internal void OnDestroyed()
 		{
-			IRequestEventListener eventHandler = m_eventHandler;
-			if (eventHandler != null && !m_fromSession)
-			{
-				eventHandler.OnDestroyed(this);
-			}
 			if (!m_fromSession)
 			{
+				IRequestEventListener eventHandler = m_eventHandler;
+				if (eventHandler != null)
+				{
+					eventHandler.OnDestroyed(this);
+				}
 				// Deinit may be disposing the event after its wait ran out.
 				lock (m_destroyedLock)
 				{
