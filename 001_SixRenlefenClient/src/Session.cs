@@ -9,7 +9,7 @@ using System.Threading;
 using System.IO;
 using System.Xml;
 using System.Xml.XPath;
-using zalvavan.Compression.Formats;
+using System.IO.Compression;
 using System.Runtime.CompilerServices;
 
 namespace Six.Renlefen.Client
@@ -2272,7 +2272,7 @@ namespace Six.Renlefen.Client
 			{
 				// Payload is compressed, inflate it into a new buffer
 				using (MemoryStream compressed = new MemoryStream(buf.Buffer, buf.GetPos(), buf.Length - buf.GetPos()))
-				using (ZLibCompressedStream zlib = new ZLibCompressedStream(compressed))
+				using (ZLibStream zlib = new ZLibStream(compressed, CompressionMode.Decompress))
 				{
 					byte[] chunk = new byte[32768];
 					using (MemoryStream inflated = new MemoryStream())
@@ -2428,7 +2428,7 @@ namespace Six.Renlefen.Client
 			try
 			{
 				using (MemoryStream compressed = new MemoryStream(buf.Buffer, buf.GetPos(), (int)length))
-				using (ZLibCompressedStream zlib = new ZLibCompressedStream(compressed))
+				using (ZLibStream zlib = new ZLibStream(compressed, CompressionMode.Decompress))
 				{
 					if (msg.request.Format == AcceptFormat.Json)
 					{
