@@ -207,10 +207,10 @@ namespace Six.Renlefen.Client
 					EncodingBuffer b = new EncodingBuffer(buf.Data);
 					b.AddInt(Id);
 					b.AddString(FSPrl + "#fs");
-					// Same layout as the plain get in ExecutePart2, with 1 in the format slot and
+					// Same layout as the plain get in ExecutePart2, with Table in the format slot and
 					// "#fs" appended to the key.
-					b.AddUInt64(1);
-					b.CreateHeader(0x0C0, 2, -1);
+					b.AddUInt64((UInt64)AcceptFormat.Table);
+					b.CreateHeader((int)ProtocolFlag.SINGLE, (int)ClientCommand.Get, -1);
 					m_sess.ExecuteCommand(this, b);
 					m_sess.BufferPool.Release(buf);
 					return;
@@ -239,7 +239,7 @@ namespace Six.Renlefen.Client
 				b.AddString(Prl);
 				b.AddInt(Id);
 				b.AddUInt64(1);
-				b.CreateHeader(0x0C0, 3, -1);
+				b.CreateHeader((int)ProtocolFlag.SINGLE, (int)ClientCommand.Subscribe, -1);
 			}
 			else
 			{
@@ -249,7 +249,7 @@ namespace Six.Renlefen.Client
 				b.AddInt(Id);
 				b.AddString(Prl);
 				b.AddUInt64((UInt64)Format);
-				b.CreateHeader(0x0C0, 2, -1);
+				b.CreateHeader((int)ProtocolFlag.SINGLE, (int)ClientCommand.Get, -1);
 			}
 			m_sess.ExecuteCommand(this, b);
 			m_sess.BufferPool.Release(buf);
@@ -272,7 +272,7 @@ namespace Six.Renlefen.Client
 			EncodingBuffer buf = new EncodingBuffer(10000);
 			buf.AddInt(Id);
 			buf.AddInt(Id);
-			buf.CreateHeader(0x0C0, 4, -1);
+			buf.CreateHeader((int)ProtocolFlag.SINGLE, (int)ClientCommand.Unsubscribe, -1);
 			m_sess.ExecuteCommand(this, buf);
 		}
 

@@ -930,7 +930,7 @@ namespace Six.Renlefen.Client
                                         PROTVER_APP_V2.ToString("000"),
 										(m_servers[m_server].Service == null ? "" : m_servers[m_server].Service));
             buf.Add(Encoding.Default.GetBytes(str));
-			buf.CreateHeader(0xc0, (int)ClientCommand.Hello, -1);
+			buf.CreateHeader((int)ProtocolFlag.SINGLE, (int)ClientCommand.Hello, -1);
             SendBuffer(buf);
         }
 
@@ -993,7 +993,7 @@ namespace Six.Renlefen.Client
 
 			buf.AddString(m_appName);
 			buf.AddString(m_apiName);
-            buf.CreateHeader(0xc0, (int)ClientCommand.Login, -1);
+            buf.CreateHeader((int)ProtocolFlag.SINGLE, (int)ClientCommand.Login, -1);
 			ExecuteCommand(request, buf);
         }
         private string SHA1_HashString(string s)
@@ -1031,7 +1031,7 @@ namespace Six.Renlefen.Client
 
                     EncodingBuffer temp = new EncodingBuffer(1500);
                     temp.Add(buf.Buffer, sent, len);
-                    temp.CreateHeader((byte)((first ? 0x80 : 0) | (last ? 0x40 : 0)), buf.MessageType, id);
+                    temp.CreateHeader((byte)((first ? (int)ProtocolFlag.SOM : 0) | (last ? (int)ProtocolFlag.EOM : 0)), buf.MessageType, id);
 
                     using (MemoryStream memoryStream = new MemoryStream(temp.HeaderSize + temp.Length))
                     {
@@ -1737,7 +1737,7 @@ namespace Six.Renlefen.Client
 	                                m_len = (int)m_parseBuffer[0];
 	                            else
 	                                m_len = (int)m_parseBuffer[1] << 8 | m_parseBuffer[0];
-	                            m_state = ((m_flags & 0xC0)==0xC0)? TransportState.Data : TransportState.Mid1;
+	                            m_state = ((m_flags & (int)ProtocolFlag.SINGLE)==(int)ProtocolFlag.SINGLE)? TransportState.Data : TransportState.Mid1;
 	                        }
 						break;
 	                    case TransportState.Mid1:
@@ -1775,7 +1775,7 @@ namespace Six.Renlefen.Client
 
         private void ProcessBlock(byte[] data, int length)
         {
-            if ((m_flags & 0xC0) == 0xC0)
+            if ((m_flags & (int)ProtocolFlag.SINGLE) == (int)ProtocolFlag.SINGLE)
             {
                 // Both first & last block set
                 m_encBuf.Init(data, length);
@@ -1784,7 +1784,7 @@ namespace Six.Renlefen.Client
             else
             {
                 Buffer buf;
-                bool first = (m_flags & 0x80)!=0;
+                bool first = (m_flags & (int)ProtocolFlag.SOM)!=0;
                 bool contains = m_dataBuffers.TryGetValue(m_msg_id, out buf);
                 if (first && contains)
                 {
@@ -1807,7 +1807,7 @@ namespace Six.Renlefen.Client
                 System.Array.Copy(data, 0, buf.Data, buf.Pos, length);
                 buf.Pos += length;
 
-                if ((m_flags & 0x40)!=0)
+                if ((m_flags & (int)ProtocolFlag.EOM)!=0)
                 {
                     m_encBuf.Init(buf.Data, buf.Pos);
                     this.ProcessPacket((ServerCommand)buf.Command, m_encBuf);
@@ -1880,7 +1880,7 @@ namespace Six.Renlefen.Client
 
             EncodingBuffer rBuf = new EncodingBuffer(100);
 			rBuf.AddInt(seqno);
-            rBuf.CreateHeader(0xc0, (int)ClientCommand.PingResponse, -1);
+            rBuf.CreateHeader((int)ProtocolFlag.SINGLE, (int)ClientCommand.PingResponse, -1);
             SendBuffer(rBuf);
 
 			if (m_eventHandler != null)
