@@ -243,7 +243,7 @@ namespace Six.Renlefen.Client
             // Every entry is checked before any session is created. The list is copied, so later
             // changes to the caller's list do not reach the session. An empty list passes these
             // checks.
-            List<RenlefenServerSettings> servers2 = new List<RenlefenServerSettings>();
+            List<RenlefenServerSettings> serversCopy = new List<RenlefenServerSettings>();
             foreach (RenlefenServerSettings server in servers)
             {
                 if (string.IsNullOrEmpty(server.Address))
@@ -254,10 +254,10 @@ namespace Six.Renlefen.Client
                 {
                     throw new RenlefenExceptionInvalidParameter("Port is 0");
                 }
-                servers2.Add(server);
+                serversCopy.Add(server);
             }
             var sess = new Session(this);
-            sess.Init(servers2, reconnectStrategy, reconnectInterval, proxy, eventHandler);
+            sess.Init(serversCopy, reconnectStrategy, reconnectInterval, proxy, eventHandler);
             lock (m_sessions)
             {
                 m_sessions.Add(sess);

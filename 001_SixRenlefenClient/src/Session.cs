@@ -1866,17 +1866,17 @@ namespace Six.Renlefen.Client
 			// Sending seqno used for probing latency
 			int seqno = buf.GetInt();
 
-			UInt64 time1=0;
+			UInt64 pingTurnaroundTime=0;
 			if (!buf.GetEof())
-				buf.GetUInt64(out time1, out isEmpty);
+				buf.GetUInt64(out pingTurnaroundTime, out isEmpty);
 
-			UInt64 time2 = 0;
+			UInt64 estimatedDelayTime = 0;
 			if (!buf.GetEof())
-				buf.GetUInt64(out time2, out isEmpty);
+				buf.GetUInt64(out estimatedDelayTime, out isEmpty);
 
-			UInt64 time3 = 0;
+			UInt64 queueSize = 0;
 			if (!buf.GetEof())
-				buf.GetUInt64(out time3, out isEmpty);
+				buf.GetUInt64(out queueSize, out isEmpty);
 
             EncodingBuffer rBuf = new EncodingBuffer(100);
 			rBuf.AddInt(seqno);
@@ -1884,7 +1884,7 @@ namespace Six.Renlefen.Client
             SendBuffer(rBuf);
 
 			if (m_eventHandler != null)
-				m_eventHandler.OnTimingInfo(this, time1, time2, time3);
+				m_eventHandler.OnTimingInfo(this, pingTurnaroundTime, estimatedDelayTime, queueSize);
         }
 
 		private void ProcessStatus(EncodingBuffer buf)

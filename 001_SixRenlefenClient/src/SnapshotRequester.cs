@@ -114,17 +114,17 @@ namespace Six.Renlefen.Client
 							// Column 0 holds the record id and column 1 the key. m_fieldNumbers
 							// maps a field index to its column ordinal, for example field 0 to
 							// column 2.
-							object[] tmp = new object[m_table.Columns.Count];
-							tmp[0] = update.RecordId;
-							tmp[1] = update.Key;
+							object[] rowValues = new object[m_table.Columns.Count];
+							rowValues[0] = update.RecordId;
+							rowValues[1] = update.Key;
 							foreach (Field field in update.Fields)
-								tmp[m_fieldNumbers[field.FieldInfo.Index]] = field.Value == null ? DBNull.Value : field.Value;
+								rowValues[m_fieldNumbers[field.FieldInfo.Index]] = field.Value == null ? DBNull.Value : field.Value;
 							// Columns that the update did not carry are set to DBNull, so the row
 							// does not hold null references.
-							for (int i = 0; i < tmp.Length; ++i)
-								if (tmp[i] == null)
-									tmp[i] = DBNull.Value;
-							m_table.LoadDataRow(tmp, true);
+							for (int i = 0; i < rowValues.Length; ++i)
+								if (rowValues[i] == null)
+									rowValues[i] = DBNull.Value;
+							m_table.LoadDataRow(rowValues, true);
 							break;
 						}
 				}

@@ -50,9 +50,9 @@ namespace Six.Renlefen.Client.Demo
             // DERIVATIVE;NXT;"BPA3D9";0;,
             // /rt/derivative?Mkt="NXT"&underlyingsymbol="BPA3D9"&~ns=R5 B5 S5 D5 M2,/rt/derivative/?Mkt="NXT"&underlyingsymbol="BPA3D9",,
             // DERIVATIVE;NXT;"UBSN9b7x";"Strike";"Last_Price";"Bid_Size";"Bid_Price";"Ask_Price";"Ask_Size";"Volume";"Security_Status";"Number_Of_Trades"
-            bool timeToCheck = !String.IsNullOrEmpty(args[2]); 
+            bool hasValue = !String.IsNullOrEmpty(args[2]); 
             // The caller guarantees at least three parts, so args[2] exists but may be empty.
-            if (!timeToCheck)
+            if (!hasValue)
             {
                 Console.WriteLine("Third parameter in file (Market) can't be empty");
                 return false;
@@ -96,16 +96,16 @@ namespace Six.Renlefen.Client.Demo
             // /rt/derivative/order
             // /rt/derivative/order?Mkt="NXT"&Id="ALL"&~fields="Order_Price";"Order_Quantity";"Order_Type";"Status";"Order_Submit_Time_Date";"Expiration_Time_Date";"Revision_Number";"Version";"Execution_Type";"Tick_Sensitive";"Open_Volume";"Closed_Volume";"Orderbook_ID";"Security_Status";"Closed_Volume_Report_Time";"Known_Order_Volume";"Round_Lot"
             prl = "";
-            bool timeToCheck = !String.IsNullOrEmpty(args[2]); 
-            if (!timeToCheck)
+            bool hasValue = !String.IsNullOrEmpty(args[2]); 
+            if (!hasValue)
             {
                 Console.WriteLine("Third parameter in file (Market) can't be empty");
                 return false;
             }
             // Length check comes first so a three-part line is rejected instead of indexing past
             // the array.
-            timeToCheck = (args.Length >= 4) && !String.IsNullOrEmpty(args[3]);
-            if (!timeToCheck)
+            hasValue = (args.Length >= 4) && !String.IsNullOrEmpty(args[3]);
+            if (!hasValue)
             {
                 Console.WriteLine("Fourth parameter in file (Id) can't be empty");
                 return false;
@@ -226,8 +226,8 @@ namespace Six.Renlefen.Client.Demo
             String totalFilepath = "";
             // CodeBase is a URI, so LocalPath turns it into a file path; that directory anchors
             // relative request files and is the work directory given to the logger.
-            var currentDirName = new Uri(Assembly.GetExecutingAssembly().CodeBase);
-            currentPath = Path.GetDirectoryName(currentDirName.LocalPath);
+            var codeBaseUri = new Uri(Assembly.GetExecutingAssembly().CodeBase);
+            currentPath = Path.GetDirectoryName(codeBaseUri.LocalPath);
             if (Path.IsPathRooted(fileOfRequests))
                 totalFilepath = fileOfRequests;
             else
