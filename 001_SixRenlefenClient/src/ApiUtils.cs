@@ -1,5 +1,3 @@
-using Six.Renlefen.Client;
-
 namespace Six.Renlefen.Client
 {
 	internal static class ApiUtils

@@ -1,4 +1,3 @@
-using global::Six.Renlefen.Client;
 using System.Collections.Concurrent;
 using System.Threading;
 
@@ -31,7 +30,7 @@ namespace Six.Renlefen.Client
         {
             if (size > Data.Length)
             {
-                Size = Data.Length + (1 * 1048576);
+                Size = Data.Length + 1048576;
                 System.Array.Resize(ref Data, Size);
             }
         }

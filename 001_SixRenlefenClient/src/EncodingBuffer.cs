@@ -551,7 +551,7 @@ namespace Six.Renlefen.Client
 				// Timestamps are millisecond offsets from the 2012-01-01 UTC epoch plus
 				// referenceTime, converted to local time; on null the ref value stays as passed.
 				value = RenlefenEpochUtc.AddMilliseconds(
-					(double)(long_value + referenceTime)).ToLocalTime();
+					long_value + referenceTime).ToLocalTime();
 			}
 		}
 
@@ -694,7 +694,7 @@ namespace Six.Renlefen.Client
 			}
 			else if (length == 6)
 			{
-				m_buffer[m_write_pos] = (byte)(0x01);
+				m_buffer[m_write_pos] = 0x01;
 				m_buffer[m_write_pos + 1] = (byte)value;
 				m_buffer[m_write_pos + 2] = (byte)(value >> 8);
 				m_buffer[m_write_pos + 3] = (byte)(value >> 16);
@@ -703,7 +703,7 @@ namespace Six.Renlefen.Client
 			}
 			else if (length == 7)
 			{
-				m_buffer[m_write_pos] = (byte)(0x02);
+				m_buffer[m_write_pos] = 0x02;
 				m_buffer[m_write_pos + 1] = (byte)value;
 				m_buffer[m_write_pos + 2] = (byte)(value >> 8);
 				m_buffer[m_write_pos + 3] = (byte)(value >> 16);
@@ -713,7 +713,7 @@ namespace Six.Renlefen.Client
 			}
 			else if (length == 8)
 			{
-				m_buffer[m_write_pos] = (byte)(0x03);
+				m_buffer[m_write_pos] = 0x03;
 				m_buffer[m_write_pos + 1] = (byte)value;
 				m_buffer[m_write_pos + 2] = (byte)(value >> 8);
 				m_buffer[m_write_pos + 3] = (byte)(value >> 16);
@@ -724,7 +724,7 @@ namespace Six.Renlefen.Client
 			}
 			else if (length == 9)
 			{
-				m_buffer[m_write_pos] = (byte)(0x04);
+				m_buffer[m_write_pos] = 0x04;
 				m_buffer[m_write_pos + 1] = (byte)value;
 				m_buffer[m_write_pos + 2] = (byte)(value >> 8);
 				m_buffer[m_write_pos + 3] = (byte)(value >> 16);

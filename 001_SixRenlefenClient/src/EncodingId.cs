@@ -1,5 +1,4 @@
 using System;
-using System.Text;
 
 namespace Six.Renlefen.Client
 {
@@ -56,9 +55,7 @@ namespace Six.Renlefen.Client
 				// table size throws from the array.
 				if (m_ids[id] == false)
 				{
-					StringBuilder sb = new StringBuilder();
-					sb.Append(String.Format("Id {0} already released!", id));
-					throw new RenlefenExceptionInvalidParameter(sb.ToString());
+					throw new RenlefenExceptionInvalidParameter(String.Format("Id {0} already released!", id));
 				}
 				m_ids[id] = false;
 			}

@@ -1,4 +1,3 @@
-using global::Six.Renlefen.Client;
 using System;
 using System.Diagnostics;
 

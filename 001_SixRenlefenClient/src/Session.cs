@@ -4,7 +4,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Diagnostics;
 using System.Text;
-using Six.Renlefen.Client;
 using System.Threading;
 using System.IO;
 using System.Xml;
@@ -1326,7 +1325,7 @@ namespace Six.Renlefen.Client
         {
             try
             {
-                StreamWriter streamWriter = new StreamWriter((Stream)tcpClient.GetStream());
+                StreamWriter streamWriter = new StreamWriter(tcpClient.GetStream());
 
                 StringBuilder buffer = new StringBuilder();
 
@@ -1734,16 +1733,16 @@ namespace Six.Renlefen.Client
 	                        if (m_hpos == m_lenBytes)
 	                        {
 	                            if (m_lenBytes == 1)
-	                                m_len = (int)m_parseBuffer[0];
+	                                m_len = m_parseBuffer[0];
 	                            else
-	                                m_len = (int)m_parseBuffer[1] << 8 | m_parseBuffer[0];
+	                                m_len = m_parseBuffer[1] << 8 | m_parseBuffer[0];
 	                            m_state = ((m_flags & (int)ProtocolFlag.SINGLE)==(int)ProtocolFlag.SINGLE)? TransportState.Data : TransportState.Mid1;
 	                        }
 						break;
 	                    case TransportState.Mid1:
 	                        if ((b & 0x80)!=0)
 	                        {
-	                            m_msg_id = (int)(b & 0x7f);
+	                            m_msg_id = b & 0x7f;
 	                            m_state = TransportState.Data;
 	                        }
 	                        else

@@ -67,7 +67,7 @@ namespace Six.Renlefen.Client.Demo
 
                     foreach (Field field in update.Fields)
                     {
-                        if (field.FieldInfo.Name.ToString() != "Text")
+                        if (field.FieldInfo.Name != "Text")
                         {
                             Console.Write(" (" + field.FieldInfo.Type + ") " + field.FieldInfo.Name + "=" + field.Value);
                         }

@@ -1,4 +1,3 @@
-using global::zalvavan.Compression.Utils.Exceptions;
 namespace zalvavan.Compression.Utils.Exceptions
 {
     /// <summary>
