@@ -2395,15 +2395,19 @@ namespace Six.Renlefen.Client
 					}
 				}
 				msg.request.Keys[(UInt64)recordId] = key;
-				Update update = new Update();
-				update.UpdateType = UpdateType.Initial;
-				update.RecordId = (UInt64)recordId;
-				update.Fields = fields;
-				update.Key = key;
 				if (msg.request.MinTimeBetweenUpdates != 0)
+				{
 					AggregateRecordUpdate(msg.request, UpdateType.Initial, (UInt64)recordId, fields);
+				}
 				else
+				{
+					Update update = new Update();
+					update.UpdateType = UpdateType.Initial;
+					update.RecordId = (UInt64)recordId;
+					update.Fields = fields;
+					update.Key = key;
 					updates.Add(update);
+				}
 				firstRecord = false;
 				fields = (Field[])fields.Clone();
 			}
